@@ -1,6 +1,7 @@
 namespace NeoZip.Core.Archives;
 
 /// <summary>Welche Archivformate das Programm erkennt und erzeugt.</summary>
+/// <remarks>RAR and Unknown are never written: creating or updating them throws.</remarks>
 public enum ArchiveKind
 {
     Unknown,

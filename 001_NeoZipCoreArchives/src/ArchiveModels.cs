@@ -80,3 +80,12 @@ public sealed class ExtractOptions
     /// <summary>Basis zur Anzeige — der Pfad, gegen den die Eintragspfade aufgelöst werden.</summary>
     public string? BasePath { get; init; }
 }
+
+/// <summary>Einstellungen für ein neues Archiv.</summary>
+public sealed class PackOptions
+{
+    public ArchiveKind Kind { get; init; }
+    public PackLevel Level { get; init; }
+    /// <summary>Worker-Threads für zstd; 0 oder weniger = einer je Prozessor.</summary>
+    public int Threads { get; init; }
+}

@@ -377,8 +377,9 @@ public static class ArchiveWriter
         public SevenZipSink(string path, PackLevel level)
         {
             _fs = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, Buffer);
-            var options = new WriterOptions(level == PackLevel.Store
-                ? CompressionType.None : CompressionType.BCJ)
+            // Der 7z-Schreiber nimmt nur LZMA/LZMA2, beide ohne einstellbare Stufe (nur 0). Auch
+            // „Speichern“ packt daher mit LZMA2; unkomprimiertes 7z kann er nicht schreiben.
+            var options = new WriterOptions(CompressionType.LZMA2, 0)
             {
                 LeaveStreamOpen = true,
             };
@@ -520,6 +521,29 @@ public static class ArchiveWriter
         }
         public void Done() => progress?.Report(new ArchiveProgress(phase, null, totalBytes,
             totalBytes, totalFiles, totalFiles));
+    }
+
+    /// <summary>
+    /// Reicht Geschriebenes an den Dateistrom durch, schließt ihn aber nicht: TarSink schließt
+    /// zuerst den Kompressionsstrom und danach selbst die Datei.
+    /// </summary>
+    private sealed class NonClosingStream(Stream inner) : Stream
+    {
+        public override bool CanRead => false;
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => throw new NotSupportedException();
+        public override long Position
+        {
+            get => throw new NotSupportedException();
+            set => throw new NotSupportedException();
+        }
+        public override void Flush() => inner.Flush();
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
+        public override void Write(ReadOnlySpan<byte> buffer) => inner.Write(buffer);
     }
 
     /// <summary>Zählt gelesene Bytes für den Fortschritt um.</summary>

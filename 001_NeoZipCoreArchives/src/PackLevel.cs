@@ -8,9 +8,3 @@ public enum PackLevel
     /// </summary>
     Store, Fast, Normal, Maximum, Ultra,
 }
-
-/// <summary>Verhalten beim Entpacken, wenn das Ziel schon existiert.</summary>
-public enum OverwriteMode
-{
-    Overwrite, Skip, Rename,
-}

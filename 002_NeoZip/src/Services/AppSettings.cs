@@ -20,9 +20,9 @@ public sealed class AppSettings
     public double WindowHeight { get; set; } = 760;
 
     public List<string> RecentArchives { get; set; } = [];
-    public PackLevel LastLevel { get; set; } = PackLevel.Tief;
+    public PackLevel LastLevel { get; set; } = PackLevel.Normal;
     public ArchiveKind LastKind { get; set; } = ArchiveKind.Zip;
-    public OverwriteMode Overwrite { get; set; } = OverwriteMode.Erneuern;
+    public OverwriteMode Overwrite { get; set; } = OverwriteMode.Overwrite;
     public bool OpenFolderAfterExtract { get; set; } = true;
     public bool WindowMaximized { get; set; }
 

@@ -4,6 +4,9 @@ using NeoZip.Core.Archives;
 
 namespace NeoZip.Services;
 
+/// <summary>Was ein Aufruf von außen (Explorer-Menü, Doppelklick) tun soll.</summary>
+public enum CommandVerb { Open, PackDialog, Pack, ExtractHere, ExtractToFolder }
+
 /// <summary>
 /// Eine Instanz, mehrere Aufrufer: 7-Zip FM hat für jede Auswahl ein eigenes Fenster aufgerissen –
 /// hier wird an die laufende Instanz durchgereicht. Die Explorer-Shellmenüs und die SFX-Stubs rufen
@@ -66,11 +69,11 @@ public static class CommandLine
                     break;
             }
         }
-        // Without an existing path the result is null, even when a verb was given. A single SFX
-        // file defaults to the pack dialog.
+        // Without an existing path the result is null, even when a verb was given. A single file
+        // that is no archive defaults to the pack dialog.
         if (paths.Count == 0) return null;
         // Ohne Verb: eine angefasste Archivdatei öffnen, sonst (mehrere Dateien / Ordner) packen.
-        verb ??= paths.Count == 1 && File.Exists(paths[0]) && ArchiveFormats.Detect(paths[0]) != ArchiveKind.Sfx
+        verb ??= paths.Count == 1 && File.Exists(paths[0]) && ArchiveFormats.Detect(paths[0]) != ArchiveKind.Unknown
             ? CommandVerb.Open : CommandVerb.PackDialog;
         return new(verb.Value, paths, kind);
     }
@@ -82,8 +85,8 @@ public static class CommandLine
     public static string KindArg(ArchiveKind k) => k switch
     {
         ArchiveKind.SevenZip => "7z",
-        ArchiveKind.TarZstd => "tzst",
-        ArchiveKind.TarBrotli => "tbr",
+        ArchiveKind.TarZst => "tzst",
+        ArchiveKind.TarBr => "tbr",
         ArchiveKind.TarGz => "tgz",
         ArchiveKind.Tar => "tar",
         _ => "zip",
@@ -92,8 +95,8 @@ public static class CommandLine
     private static ArchiveKind ParseKind(string s) => s.ToLowerInvariant() switch
     {
         "7z" => ArchiveKind.SevenZip,
-        "tzst" or "tar.zst" or "zst" => ArchiveKind.TarZstd,
-        "br" or "tbr" or "tar.br" => ArchiveKind.TarBrotli,
+        "tzst" or "tar.zst" or "zst" => ArchiveKind.TarZst,
+        "br" or "tbr" or "tar.br" => ArchiveKind.TarBr,
         "tgz" or "tar.gz" => ArchiveKind.TarGz,
         "tar" => ArchiveKind.Tar,
         _ => ArchiveKind.Zip,

@@ -1,0 +1,2 @@
+namespace NeoZip.Tests;
+public class Smoke { [Fact] public void Runs() { } }

@@ -1,2 +1,0 @@
-namespace NeoZip.Tests;
-public class Smoke { [Fact] public void Runs() { } }

@@ -362,8 +362,8 @@ public partial class MainWindow : Window
     private void BuildFormatCards()
     {
         FormatCards.Children.Clear();
-        var kinds = new[] { ArchiveKind.Zip, ArchiveKind.SevenZip, ArchiveKind.TarZstd,
-                            ArchiveKind.TarGzip, ArchiveKind.GzipFile, ArchiveKind.Brotli };
+        var kinds = new[] { ArchiveKind.Zip, ArchiveKind.SevenZip, ArchiveKind.TarZst,
+                            ArchiveKind.TarGz, ArchiveKind.GZip, ArchiveKind.Brotli };
         foreach (var kind in kinds)
         {
             var stack = new StackPanel();
@@ -696,7 +696,7 @@ public partial class MainWindow : Window
         {
             Password = _password,
             BasePath = _folder,
-            Overwrite = OverwriteMode.Yes,
+            Overwrite = OverwriteMode.Overwrite,
             Include = p => picked.Any(s => p == s || p.StartsWith(s + "/", StringComparison.Ordinal)),
         };
         // This returns null when the extraction fails, is cancelled or reports errors.

@@ -128,9 +128,9 @@ public sealed class CreateDialog : FormDialog
 
         _info.Text = Kind switch
         {
-            ArchiveKind.SevenZ => "7z verwendet LZMA2 in der Standardstufe – „Speichern“ legt die Dateien unkomprimiert ab.",
+            ArchiveKind.SevenZip => "7z komprimiert immer mit LZMA2, auch bei „Speichern“.",
             ArchiveKind.Zstd => "zstd nutzt alle Prozessorkerne. „Ultra“ entspricht Stufe 19.",
-            ArchiveKind.Brotli or ArchiveKind.Br => "Brotli „Maximal“/„Ultra“ ist sehr langsam, aber besonders klein.",
+            ArchiveKind.Brotli or ArchiveKind.TarBr => "Brotli „Maximal“/„Ultra“ ist sehr langsam, aber besonders klein.",
             ArchiveKind.Tar => "TAR fasst nur zusammen und komprimiert nicht.",
             _ => ""
         };

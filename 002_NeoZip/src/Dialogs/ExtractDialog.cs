@@ -53,8 +53,8 @@ public sealed class ExtractDialog : FormDialog
 
         root.Children.Add(Caption("WENN EINE DATEI SCHON EXISTIERT"));
         // The items are in OverwriteMode order. The mode passed in picks the starting entry by its
-        // numeric value.
-        _overwrite = new ComboBox { ItemsSource = new[] { "Überschreiben", "Überspringen", "Umbenennen („Datei (2).txt“)" }, SelectedIndex = (int)overwrite };
+        // numeric value. IfNewer, the last mode, is not offered.
+        _overwrite = new ComboBox { ItemsSource = new[] { "Umbenennen („Datei (2).txt“)", "Überschreiben", "Überspringen" }, SelectedIndex = (int)overwrite };
         root.Children.Add(_overwrite);
 
         _openFolder = new CheckBox { Content = "Zielordner danach öffnen", IsChecked = openFolder, Margin = new Thickness(0, 14, 0, 0) };

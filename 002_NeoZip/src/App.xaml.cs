@@ -24,16 +24,13 @@ public partial class App : Application
         new MainWindow(command).Show();
     }
 
-    /// <summary>
-    /// Replaces the theme, the only merged dictionary. Any name other than "Dark" loads "Neon", so a
-    /// stale name in the settings cannot stop the start.
-    /// </summary>
+    /// <summary>Ersetzt das Theme, das einzige eingebundene Wörterbuch.</summary>
     public static void LoadTheme(string name)
     {
-        IsDark = name == "Dark";
         var dictionaries = Current.Resources.MergedDictionaries;
         dictionaries.Clear();
         // The resource path follows the folder in the project: src/Themes.
-        dictionaries.Add(CompanyBranding.LoadTheme(new Uri($"pack://application:,,,/src/Themes/{(IsDark ? "Dark" : "Neon")}.xaml")));
+        dictionaries.Add(CompanyBranding.LoadTheme(new Uri($"pack://application:,,,/src/Themes/{name}.xaml")));
+        IsDark = name == "Dark";
     }
 }

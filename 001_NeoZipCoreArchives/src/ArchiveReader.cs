@@ -29,7 +29,7 @@ public static class ArchiveReader
         var known = entries.Select(e => e.Path).ToHashSet();
         foreach (var e in entries.ToList())
         {
-            for (var p = e.Parent; p.Length > 0 && known.Add(p); p = new ArchiveEntry(p, true, 0, null, null, null, false).Parent)
+            for (var p = e.Parent; p.Length > 0 && known.Add(p); p = p.Contains('/') ? p[..p.LastIndexOf('/')] : "")
                 entries.Add(new ArchiveEntry(p, true, 0, null, null, null, false));
         }
         return entries;
@@ -134,11 +134,11 @@ public static class ArchiveReader
         var tracker = new ArchiveWriter.Tracker("Entpacken", wanted.Sum(e => Math.Max(0, e.Size)), wanted.Count,
             progress, ct);
 
+        // Eintragspfade gelten relativ zum angezeigten Ordner: "a/b/c.txt" mit Basis "a" wird "b/c.txt".
+        var basePath = options.BasePath?.Trim('/') ?? "";
         VisitForCopy(archive, kind, options.Password, ct, (e, open) =>
         {
             if (options.Include is { } include && !include(e.Path)) return;
-            // Eintragspfade gelten relativ zum angezeigten Ordner: "a/b/c.txt" mit Basis "a" wird "b/c.txt".
-            var basePath = options.BasePath?.Trim('/') ?? "";
             var rel = basePath.Length > 0 && e.Path.StartsWith(basePath + "/", StringComparison.Ordinal)
                 ? e.Path[(basePath.Length + 1)..] : e.Path;
             // Zip-Slip: was aus dem Ziel hinausführt, wird nicht geschrieben.

@@ -104,7 +104,7 @@ public static class ArchiveReader
             }
             else
             {
-                throw new ArchiveFormatException($"„{Path.GetFileName(path)}“ ist kein Archiv, das NeoZip kennt.");
+                throw NotAnArchive(path);
             }
         }
         catch (SharpCompress.Common.CryptographicException ex)
@@ -253,8 +253,11 @@ public static class ArchiveReader
     {
         var kind = ArchiveFormats.Detect(path);
         return kind != ArchiveKind.Unknown ? kind
-            : throw new ArchiveFormatException($"„{Path.GetFileName(path)}“ ist kein Archiv, das NeoZip kennt.");
+            : throw NotAnArchive(path);
     }
+
+    private static ArchiveFormatException NotAnArchive(string path) =>
+        new ArchiveFormatException($"„{Path.GetFileName(path)}“ ist kein Archiv, das NeoZip kennt.");
 
     /// <summary>Fehler, die ein beschädigtes oder falsch erkanntes Archiv beim Lesen auslöst.</summary>
     private static bool IsDamage(Exception ex) => ex is InvalidDataException or EndOfStreamException

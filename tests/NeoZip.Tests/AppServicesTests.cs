@@ -83,6 +83,9 @@ public class AppSettingsTests
     }
 }
 
+/// <summary>Allein, nach den anderen: unter ihrer Last kam der zweite Aufruf erst nach dem Sammelfenster.</summary>
+[CollectionDefinition(nameof(SingleInstanceTests), DisableParallelization = true)]
+[Collection(nameof(SingleInstanceTests))]
 public class SingleInstanceTests
 {
     [Fact]

@@ -50,7 +50,10 @@ public static class ArchiveReader
         {
             if (kind is ArchiveKind.Zip or ArchiveKind.SevenZip or ArchiveKind.Rar)
             {
-                using var archive = ArchiveFactory.OpenArchive(path, new ReaderOptions { Password = password });
+                // Ein AES-ZIP mit falschem Kennwort erkennt die Formatsuche nicht mehr; die Art ist bekannt.
+                var options = new ReaderOptions { Password = password };
+                using var archive = kind == ArchiveKind.Zip ? SharpCompress.Archives.Zip.ZipArchive.OpenArchive(path, options)
+                    : ArchiveFactory.OpenArchive(path, options);
                 // Solide RAR- und 7z-Archive lassen sich nur der Reihe nach entpacken.
                 if (content && archive.IsSolid)
                 {
@@ -107,7 +110,7 @@ public static class ArchiveReader
                 throw NotAnArchive(path);
             }
         }
-        catch (SharpCompress.Common.CryptographicException ex)
+        catch (Exception ex) when (IsPassword(ex))
         {
             throw new ArchivePasswordException(password is null
                 ? $"„{Path.GetFileName(path)}“ ist verschlüsselt – bitte das Kennwort eingeben."
@@ -221,7 +224,7 @@ public static class ArchiveReader
                 }
             }
             // Ein fehlendes oder falsches Kennwort gilt für das ganze Archiv, nicht für einen Eintrag.
-            catch (Exception ex) when (ex is not (OperationCanceledException or SharpCompress.Common.CryptographicException))
+            catch (Exception ex) when (ex is not OperationCanceledException && !IsPassword(ex))
             {
                 result.Errors.Add($"{e.Path}: {(IsDamage(ex) ? "beschädigt" : Describe(ex))}");
             }
@@ -258,6 +261,10 @@ public static class ArchiveReader
 
     private static ArchiveFormatException NotAnArchive(string path) =>
         new ArchiveFormatException($"„{Path.GetFileName(path)}“ ist kein Archiv, das NeoZip kennt.");
+
+    /// <summary>Fehlendes oder falsches Kennwort; ein AES-ZIP meldet das falsche nur mit diesem Text.</summary>
+    private static bool IsPassword(Exception ex) => ex is SharpCompress.Common.CryptographicException
+        or InvalidFormatException { Message: "bad password" };
 
     /// <summary>Fehler, die ein beschädigtes oder falsch erkanntes Archiv beim Lesen auslöst.</summary>
     private static bool IsDamage(Exception ex) => ex is InvalidDataException or EndOfStreamException

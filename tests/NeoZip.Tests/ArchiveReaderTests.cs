@@ -5,7 +5,7 @@ namespace NeoZip.Tests;
 
 public class ArchiveReaderTests : TempDir
 {
-    private static readonly string Secret = Path.Combine(AppContext.BaseDirectory, "data", "secret.zip");
+    private static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "data", name);
 
     private string Pack(string name, params string[] sources)
     {
@@ -67,17 +67,23 @@ public class ArchiveReaderTests : TempDir
         Assert.False(File.Exists(At("evil.txt")));
     }
 
-    [Fact]
-    public void PasswordZipNeedsTheRightPassword()
+    // ZipCrypto (zip -P) und AES-256 (7zz -mem=AES256), beide mit dem Kennwort "neo123".
+    [Theory]
+    [InlineData("secret.zip")]
+    [InlineData("secret-aes.zip")]
+    public void PasswordZipNeedsTheRightPassword(string name)
     {
-        Assert.True(Assert.Single(ArchiveReader.List(Secret, null, default)).Encrypted);
-        Assert.Throws<ArchivePasswordException>(() => ArchiveReader.Extract(Secret, At("a"), new ExtractOptions(), null, default));
-        Assert.Throws<ArchivePasswordException>(() => ArchiveReader.Extract(Secret, At("b"), new ExtractOptions { Password = "falsch" }, null, default));
-        Assert.Throws<ArchivePasswordException>(() => ArchiveReader.Test(Secret, null, null, default));
+        var secret = Data(name);
+        Assert.True(Assert.Single(ArchiveReader.List(secret, null, default)).Encrypted);
+        foreach (var password in new[] { null, "falsch" })
+        {
+            Assert.Throws<ArchivePasswordException>(() => ArchiveReader.Extract(secret, At("a"), new ExtractOptions { Password = password }, null, default));
+            Assert.Throws<ArchivePasswordException>(() => ArchiveReader.Test(secret, password, null, default));
+        }
 
-        ArchiveReader.Extract(Secret, At("c"), new ExtractOptions { Password = "neo123" }, null, default);
+        ArchiveReader.Extract(secret, At("c"), new ExtractOptions { Password = "neo123" }, null, default);
         Assert.Equal("Geheimer Inhalt\n", File.ReadAllText(At("c/geheim.txt")));
-        Assert.True(ArchiveReader.Test(Secret, "neo123", null, default).Ok);
+        Assert.True(ArchiveReader.Test(secret, "neo123", null, default).Ok);
     }
 
     [Fact]
@@ -100,7 +106,9 @@ public class ArchiveReaderTests : TempDir
     {
         Write("notiz.txt", "kein Archiv");
         File.WriteAllBytes(At("kaputt.tar.gz"), [0x1F, 0x8B, 8, 0, 1, 2, 3, 4, 5, 6, 7, 8, 9]);
+        File.Copy(At("notiz.txt"), At("kaputt.zip"));
         Assert.Throws<ArchiveFormatException>(() => ArchiveReader.List(At("notiz.txt"), null, default));
         Assert.Throws<ArchiveFormatException>(() => ArchiveReader.List(At("kaputt.tar.gz"), null, default));
+        Assert.Throws<ArchiveFormatException>(() => ArchiveReader.List(At("kaputt.zip"), null, default));
     }
 }

@@ -5,8 +5,6 @@ namespace NeoZip.Tests;
 
 public class ArchiveReaderTests : TempDir
 {
-    private static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "data", name);
-
     private string Pack(string name, params string[] sources)
     {
         ArchiveWriter.Create(sources, At(name), new PackOptions { Kind = ArchiveKind.Zip, Level = PackLevel.Store }, null, default);
@@ -73,7 +71,7 @@ public class ArchiveReaderTests : TempDir
     [InlineData("secret-aes.zip")]
     public void PasswordZipNeedsTheRightPassword(string name)
     {
-        var secret = Data(name);
+        var secret = Path.Combine(AppContext.BaseDirectory, "data", name);
         Assert.True(Assert.Single(ArchiveReader.List(secret, null, default)).Encrypted);
         foreach (var password in new[] { null, "falsch" })
         {

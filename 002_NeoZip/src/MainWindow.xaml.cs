@@ -895,7 +895,7 @@ public partial class MainWindow : Window
     {
         // There is one token source per run in a single field. OnCancel always cancels the run
         // that is current.
-        _cts = new CancellationTokenSource();
+        var cts = _cts = new CancellationTokenSource();
         _busyStart = DateTime.Now;
 
         ProgressTitle.Text = title;
@@ -933,7 +933,7 @@ public partial class MainWindow : Window
         {
             // Only cancellation is turned into null. Every other exception reaches the caller's
             // catch, and the finally still hides the overlay.
-            return await work(_cts.Token);
+            return await work(cts.Token);
         }
         catch (OperationCanceledException)
         {
@@ -943,9 +943,10 @@ public partial class MainWindow : Window
         finally
         {
             ProgressOverlay.Visibility = Visibility.Collapsed;
-            // The source is disposed and cleared, so a late OnCancel finds null and does nothing.
-            _cts.Dispose();
-            _cts = null;
+            // This run's source is disposed; the field is cleared only if no later run replaced it,
+            // so a late OnCancel finds null and does nothing.
+            cts.Dispose();
+            if (_cts == cts) _cts = null;
         }
     }
 

@@ -111,7 +111,8 @@ public static class ArchiveWriter
                 tracker.Current = entry.Path;
                 // Content from the existing archive comes from open(). It may not be seekable,
                 // which makes TarSink stage it to disk.
-                using var stream = new CountingStream(open(), tracker);
+                using var source = open();
+                using var stream = new CountingStream(source, tracker);
                 sink.AddFile(entry.Path, stream, entry.Size, entry.Modified ?? DateTime.Now);
                 tracker.FileDone();
             });
@@ -201,6 +202,7 @@ public static class ArchiveWriter
             return;
         }
         tracker.Current = item.EntryPath;
+        var writing = false;
         try
         {
             // Sharing ReadWrite and Delete lets files that other processes hold open still be
@@ -210,11 +212,14 @@ public static class ArchiveWriter
             using var counting = new CountingStream(file, tracker);
             // The length is taken at open time, so it can differ from the size recorded during
             // collection.
+            writing = true;
             sink.AddFile(item.EntryPath, counting, file.Length, item.Modified);
             result.Files++;
             result.Bytes += file.Length;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        // Only a file that cannot be opened is a per-file error. Once the sink has begun the entry,
+        // a failure would leave a broken archive, so it ends the run and the original stays.
+        catch (Exception ex) when (!writing && ex is IOException or UnauthorizedAccessException)
         {
             result.Errors.Add($"{item.EntryPath}: {ArchiveReader.Describe(ex)}");
         }

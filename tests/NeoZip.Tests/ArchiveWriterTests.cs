@@ -62,6 +62,19 @@ public class ArchiveWriterTests : TempDir
         Assert.False(Directory.Exists(At("out")) && Directory.EnumerateFileSystemEntries(At("out")).Any());
     }
 
+    [Fact]
+    public void ReadFailureInsideAnEntryKeepsTheOriginal()
+    {
+        var archive = At("r.zip");
+        Create(ArchiveKind.Zip, archive, Write("mem", "alt"));
+
+        // Unter Linux lässt sich /proc/self/mem öffnen, das Lesen ab 0 scheitert aber (EIO).
+        Assert.ThrowsAny<IOException>(() =>
+            ArchiveWriter.Update(archive, ["/proc/self/mem"], null, [], null, PackLevel.Fast, null, default));
+        ArchiveReader.Extract(archive, At("out"), new ExtractOptions(), null, default);
+        Assert.Equal("alt", File.ReadAllText(At("out/mem")));
+    }
+
     [Theory]
     [InlineData(ArchiveKind.Zip, "u.zip")]
     [InlineData(ArchiveKind.SevenZip, "u.7z")]

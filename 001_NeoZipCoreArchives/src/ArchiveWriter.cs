@@ -210,9 +210,9 @@ public static class ArchiveWriter
             using var file = new FileStream(item.FullPath!, FileMode.Open, FileAccess.Read,
                 FileShare.ReadWrite | FileShare.Delete, Buffer);
             using var counting = new CountingStream(file, tracker);
+            writing = true;
             // The length is taken at open time, so it can differ from the size recorded during
             // collection.
-            writing = true;
             sink.AddFile(item.EntryPath, counting, file.Length, item.Modified);
             result.Files++;
             result.Bytes += file.Length;

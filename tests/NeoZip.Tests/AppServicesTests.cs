@@ -92,6 +92,9 @@ public class SingleInstanceTests
     public async Task SecondCallerHandsItsPathsToTheCollector()
     {
         var first = new AppCommand(CommandVerb.ExtractToFolder, ["/x/a.zip"]);
+        // Das Warten des Sammlers auf die Pipe braucht freie Poolthreads; im Programm (OnStartup) ist der Pool
+        // leer, unter xunit oft belegt, bis nach dem Sammelfenster.
+        ThreadPool.SetMinThreads(16, 16);
         var collector = Task.Run(() => (SingleInstance.TryBecomeCollector(first, out var merged), merged));
         await Task.Delay(300);
 
